@@ -250,10 +250,11 @@ namespace wellerel
         /// </summary>
         static async void watcher_PositionChanged(object sender, GeoPositionChangedEventArgs<GeoCoordinate> e)
         {
-            // The latitude and longitude are formatted with the current culture's ToString.
-            string query = $"http://203.0.113.10:6666/weather?";
-            string lat = watcher.Position.Location.Latitude.ToString();
-            string lon = watcher.Position.Location.Longitude.ToString();
+            // The latitude and longitude are formatted with the invariant culture, so the decimal
+            // mark is always a dot.
+            string query = System.Configuration.ConfigurationManager.AppSettings["WeatherUrl"];
+            string lat = watcher.Position.Location.Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string lon = watcher.Position.Location.Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture);
             query += $"lat={lat}&lon={lon}";
             HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Accept.Clear();
@@ -751,7 +752,7 @@ namespace wellerel
                                     data[16] = (byte)(netSpeed);
                                     data[17] = (byte)(((byte)data.Sum(b => b) ^ 0xFF) % 0xFF);
                                     data[0] = 28;
-                                    data[5] = 8;
+                                    data[5] = 10;
                                     UInt16 crc = CalcCRC16(data);
                                     data[7] = (byte)(crc >> 8);
                                     data[6] = (byte)crc;
@@ -1049,6 +1050,7 @@ namespace wellerel
         static UInt16 GetSSDData()
         {
             var storage = computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.Storage);
+            storage.Update();
 
             float tempValue = 0;
 
