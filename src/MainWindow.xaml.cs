@@ -272,6 +272,7 @@ namespace wellerel
             {
                 Console.WriteLine(ex.Message);
             }
+            client.Dispose();
         }
 
         /// <summary>
@@ -509,6 +510,7 @@ namespace wellerel
         /// </summary>
         static void do_update_weather(UInt16 code, UInt16 weather1, UInt16 weather2)
         {
+            cacheLock.EnterReadLock();
             if (hidDevices != null && hidDevices.Count() > 0)
             {
                 foreach (var device in hidDevices)
@@ -537,6 +539,7 @@ namespace wellerel
                     });
                 };
             }
+            cacheLock.ExitReadLock();
         }
 
         /// <summary>
@@ -1045,7 +1048,7 @@ namespace wellerel
 
         /// <summary>
         /// Returns the highest temperature of the first storage device, truncated. It returns 0
-        /// when that device has no temperature sensors.
+        /// when that device has no temperature sensor with a value.
         /// </summary>
         static UInt16 GetSSDData()
         {
@@ -1058,7 +1061,7 @@ namespace wellerel
 
             if (sensors.Count() > 0)
             {
-                tempValue = sensors.Max(ss => ss.Value.Value);
+                tempValue = sensors.Max(ss => ss.Value) ?? 0;
             }
 
             return (UInt16)tempValue;
