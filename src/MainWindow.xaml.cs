@@ -66,7 +66,7 @@ namespace wellerel
             // These are foreground threads with endless loops, so they keep the process alive
             // after the window closes. exit_Click ends it with Environment.Exit.
             Thread listener = new Thread(hidDeviceFinder);
-            Thread updater = new Thread(HandleHardwave);
+            Thread updater = new Thread(HandleHardware);
             listener.Start();
             updater.Start();
 
@@ -625,7 +625,7 @@ namespace wellerel
         /// Endless send loop. The read lock is held for a whole cycle, including the 500 ms sleeps,
         /// so the finder's writes wait until the cycle ends.
         /// </summary>
-        public static void HandleHardwave()
+        public static void HandleHardware()
         {
             while (true)
             {
